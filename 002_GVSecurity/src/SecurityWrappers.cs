@@ -158,7 +158,7 @@ namespace GVSecurity
         /// 16-byte tag. A 5-byte message gives 21 cipher bytes and 75 bytes in all, which is 100
         /// Base64 characters.
         /// </summary>
-        private byte[] EncryptString(byte[] secretMessage, byte[] key, byte[] nonSecretPayload = null)
+        internal byte[] EncryptString(byte[] secretMessage, byte[] key, byte[] nonSecretPayload = null)
         {
             if (key == null || key.Length != KeyBitSize / 8)
             {
@@ -197,7 +197,7 @@ namespace GVSecurity
             }
         }
 
-        private byte[] DecryptString(byte[] encryptedMessage, byte[] key, int nonSecretPayloadLength = 0)
+        internal byte[] DecryptString(byte[] encryptedMessage, byte[] key, int nonSecretPayloadLength = 0)
         {
             if (key == null || key.Length != KeyBitSize / 8)
             {
