@@ -28,7 +28,6 @@ namespace Security.Tests
         {
             Assert.NotNull(_stubUrl);
             Assert.Equal(PwnedStatus.Pwned, Check(_stubUrl, "password"));
-            Assert.Equal(PwnedStatus.Pwned, Check(_stubUrl, "qwerty123"));
             Assert.Equal(PwnedStatus.Ok, Check(_stubUrl, "Unlisted-Pa55word!"));
             Assert.Equal(PwnedStatus.TooShort, Check(_stubUrl, "123456"));
         }

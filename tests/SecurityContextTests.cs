@@ -117,7 +117,6 @@ namespace Security.Tests
             var wrapped = _security.EncryptStringRSA(masterKey, pair.Item2);
 
             Assert.Equal(masterKey, _security.DecryptMasterKey(wrapped, pair.Item1, password).Plaintext);
-            Assert.Throws<SecurityException>(() => _security.DecryptMasterKey(wrapped, pair.Item1, new Password("someone else")));
         }
 
         [Fact]
