@@ -85,6 +85,8 @@ namespace Security.Tests
             Assert.Equal(SecurityResponse.Type.NotEncrypted, wrong.Type);
             var plain = Assert.Throws<SecurityException>(() => _security.DecryptString("not base64!", new Password("pa55word!")));
             Assert.Equal(SecurityResponse.Type.NotEncrypted, plain.Type);
+            var shortBase64 = Assert.Throws<SecurityException>(() => _security.DecryptString("password", new Password("pa55word!")));
+            Assert.Equal(SecurityResponse.Type.NotEncrypted, shortBase64.Type);
         }
 
         [Fact]

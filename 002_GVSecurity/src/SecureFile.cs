@@ -2,7 +2,6 @@
  * Encrypts a whole file with StringCipher's AES-GCM layout (header, nonce, ciphertext and tag)
  * under the PBKDF2 key of a password; the encrypted copy takes SystemInfo's encrypted extension.
  */
-using System;
 using System.IO;
 
 namespace GVSecurity
@@ -53,11 +52,6 @@ namespace GVSecurity
             }
             catch (SecurityException)
             {
-                return false;
-            }
-            catch (ArgumentException)
-            {
-                // Too short to hold the header and nonce.
                 return false;
             }
 

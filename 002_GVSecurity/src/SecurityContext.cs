@@ -148,7 +148,7 @@ namespace GVSecurity
         }
         /// <summary>
         /// Created on first use with a 256-bit key size, so each GenerateKey call yields 32 random
-        /// bytes.
+        /// bytes. GenerateAESKey creates it and reads its key under _aesLock.
         /// </summary>
         private Aes Aes
         {
@@ -162,6 +162,7 @@ namespace GVSecurity
             }
         }
         private Aes _aes;
+        private readonly object _aesLock = new object();
 
         /// <summary>
         /// SecureFile receives the password's plaintext and reports the output name through
@@ -229,9 +230,12 @@ namespace GVSecurity
         /// </summary>
         public string GenerateAESKey()
         {
-            Aes.GenerateKey();
-
-            var s = Aes.Key;
+            byte[] s;
+            lock (_aesLock)
+            {
+                Aes.GenerateKey();
+                s = Aes.Key;
+            }
 
             string key = Convert.ToBase64String(s);
 

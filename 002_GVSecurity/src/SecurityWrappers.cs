@@ -135,8 +135,9 @@ namespace GVSecurity
         #endregion
 
         /// <summary>
-        /// Input that is not Base64 is reported as NotEncrypted; the decrypted bytes are read as
-        /// UTF-8, the same encoding EncryptString writes.
+        /// Input that is not Base64, or too short to hold the header and nonce, is reported as
+        /// NotEncrypted; the decrypted bytes are read as UTF-8, the same encoding EncryptString
+        /// writes.
         /// </summary>
         public string DecryptString(string encryptedMessage, byte[] key, int nonSecretPayloadLength = 0)
         {
@@ -207,6 +208,10 @@ namespace GVSecurity
             // Fixed at the header's 38 bytes, whatever the caller passes, because EncryptString
             // always writes that header.
             nonSecretPayloadLength = 38;
+            if (encryptedMessage.Length < nonSecretPayloadLength + NonceBitSize / 8)
+            {
+                throw new SecurityException("Data not encrypted", SecurityResponse.Type.NotEncrypted);
+            }
 
             using (var cipherStream = new MemoryStream(encryptedMessage))
             using (var cipherReader = new BinaryReader(cipherStream))
