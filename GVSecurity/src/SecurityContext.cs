@@ -126,22 +126,22 @@ namespace GVSecurity
             return crypto.DecryptStringRSA(ciphertext, pk);
         }
 
-        public string DecryptString(string plaintext, Password password)
+        public string DecryptString(string ciphertext, Password password)
         {
             var crypto = new StringCipher();
 
-            return crypto.DecryptString(plaintext, password.ToPBKDF2_Bytes());
+            return crypto.DecryptString(ciphertext, password.ToPBKDF2_Bytes());
         }
 
         /// <summary>
         /// The steps must run in this order: the stored private key is first decrypted with the
-        /// password, and only then can it RSA-decrypt masterkKey. A wrong password throws
+        /// password, and only then can it RSA-decrypt masterKey. A wrong password throws
         /// SecurityException in the first step, while a failed RSA step yields a Password wrapping
         /// an empty string.
         /// </summary>
-        public Password DecryptMasterKey(string masterkKey, string privatekey, Password password)
+        public Password DecryptMasterKey(string masterKey, string privatekey, Password password)
         {
-            var symkey = masterkKey;
+            var symkey = masterKey;
             var decryptedprivatekey = SecurityContext.Instance.DecryptString(privatekey, password);
 
             return new Password(SecurityContext.Instance.DecryptStringRSA(symkey, decryptedprivatekey));
@@ -170,8 +170,8 @@ namespace GVSecurity
         /// </summary>
         public SecurityResponse.Type EncryptFile(Password password, string filepath, out string cipherFilename)
         {
-            var SecureFile = new SecureFile(password.Plaintext);
-            if (SecureFile.Encrypt(filepath, false, out cipherFilename))
+            var secureFile = new SecureFile(password.Plaintext);
+            if (secureFile.Encrypt(filepath, false, out cipherFilename))
             {
                 return SecurityResponse.Type.OK;
             }
@@ -184,15 +184,15 @@ namespace GVSecurity
         /// unwraps the folder key used for the file. Any exception along the way becomes
         /// DecryptionFailed instead of propagating.
         /// </summary>
-        public SecurityResponse.Type DecryptFileWithShareKey(string folderShareKey, string PrivateKey, Password password, string destinationPath, string filename, out string plaintextFilename)
+        public SecurityResponse.Type DecryptFileWithShareKey(string folderShareKey, string privateKey, Password password, string sourceFile, string filename, out string plaintextFilename)
         {
             plaintextFilename = null;
             try
             {
-                var decryptedPrivateKey = SecurityContext.Instance.DecryptString(PrivateKey, password);
+                var decryptedPrivateKey = SecurityContext.Instance.DecryptString(privateKey, password);
                 var folderKey = SecurityContext.Instance.DecryptStringRSA(folderShareKey, decryptedPrivateKey);
 
-                return SecurityContext.Instance.DecryptFile(new Password(folderKey), destinationPath, filename, out plaintextFilename);
+                return SecurityContext.Instance.DecryptFile(new Password(folderKey), sourceFile, filename, out plaintextFilename);
             }
             catch
             {
@@ -207,14 +207,14 @@ namespace GVSecurity
         /// </summary>
         public SecurityResponse.Type DecryptFile(Password password, string sourceFile, string originalFileName, out string destinationFile)
         {
-            var SecureFile = new SecureFile(password.Plaintext);
+            var secureFile = new SecureFile(password.Plaintext);
 
             destinationFile = string.Empty;
             var sourcePath = Path.GetDirectoryName(sourceFile);
             destinationFile = Path.Combine(sourcePath, originalFileName);
             destinationFile = FileManager.MakeFilenameUnique(destinationFile);
 
-            if (SecureFile.Decrypt(sourceFile, destinationFile))
+            if (secureFile.Decrypt(sourceFile, destinationFile))
             {
                 return SecurityResponse.Type.OK;
             }
@@ -230,14 +230,14 @@ namespace GVSecurity
         /// </summary>
         public string GenerateAESKey()
         {
-            byte[] s;
+            byte[] keyBytes;
             lock (_aesLock)
             {
                 Aes.GenerateKey();
-                s = Aes.Key;
+                keyBytes = Aes.Key;
             }
 
-            string key = Convert.ToBase64String(s);
+            string key = Convert.ToBase64String(keyBytes);
 
             using (var random = new RNGCryptoServiceProvider())
             {
@@ -273,9 +273,9 @@ namespace GVSecurity
         { 
             Rfc2898DeriveBytes k1 = new Rfc2898DeriveBytes(password,32);
             k1.IterationCount = 10000;
-            byte[] salt1 = k1.GetBytes(20);
+            byte[] key = k1.GetBytes(20);
             return Convert.ToBase64String(k1.Salt) +"|"+ 
-                Convert.ToBase64String(salt1);
+                Convert.ToBase64String(key);
         }
 
         /// <summary>

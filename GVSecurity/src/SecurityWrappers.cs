@@ -91,14 +91,14 @@ namespace GVSecurity
             // characters.
             var encodedPlaintext = new UnicodeEncoding().GetBytes(plaintext);
 
-            byte[] ciphertaxt;
+            byte[] ciphertext;
             try
             {
                 
                 using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider())
                 {
                     rsa.FromXmlString(publicKey);
-                    ciphertaxt = rsa.Encrypt(encodedPlaintext, false);
+                    ciphertext = rsa.Encrypt(encodedPlaintext, false);
                 }
             }
             catch (CryptographicException)
@@ -106,21 +106,21 @@ namespace GVSecurity
                 return string.Empty;
             }
 
-            return Convert.ToBase64String(ciphertaxt);
+            return Convert.ToBase64String(ciphertext);
         }
 
         /// <summary>
         /// The XML key must hold private parameters for Decrypt to work. A wrong key gives an empty
         /// string, while a ciphertext that is not Base64 throws an uncaught FormatException.
         /// </summary>
-        public string DecryptStringRSA(string ciphertext, string publicKey)
+        public string DecryptStringRSA(string ciphertext, string privateKey)
         {
             byte[] plainTextAsBytes;
             try
             {
                 using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider())
                 {
-                    rsa.FromXmlString(publicKey);
+                    rsa.FromXmlString(privateKey);
                     var ciphertextAsBytes = Convert.FromBase64String(ciphertext);
                     plainTextAsBytes = rsa.Decrypt(ciphertextAsBytes, false);
                 }
@@ -150,8 +150,8 @@ namespace GVSecurity
             {
                 throw new SecurityException("Data not encrypted", SecurityResponse.Type.NotEncrypted);
             }
-            byte[] plainTectAsBytes = DecryptString(encryptedMessageAsBytes, key, nonSecretPayloadLength);
-            return System.Text.Encoding.UTF8.GetString(plainTectAsBytes);
+            byte[] plainTextAsBytes = DecryptString(encryptedMessageAsBytes, key, nonSecretPayloadLength);
+            return System.Text.Encoding.UTF8.GetString(plainTextAsBytes);
         }
 
         /// <summary>

@@ -73,23 +73,23 @@ namespace GVSecurity.Tokens
         public string GenerateToken(string assetUid, int assetId, bool secured = true)
         {
             // UtcNow is used so the age check in ValidateToken compares UTC with UTC.
-            byte[] token = BitConverter.GetBytes(DateTime.UtcNow.ToBinary());
+            byte[] when = BitConverter.GetBytes(DateTime.UtcNow.ToBinary());
             byte[] auid = Guid.Parse(assetUid).ToByteArray();
             byte[] uid = Encoding.ASCII.GetBytes(Convert.ToString(assetId));
 
-            var combineBytes = new byte[token.Length + auid.Length + uid.Length];
-            System.Buffer.BlockCopy(token, 0, combineBytes, 0, token.Length);
-            System.Buffer.BlockCopy(auid, 0, combineBytes, token.Length, auid.Length);
-            System.Buffer.BlockCopy(uid, 0, combineBytes, token.Length + auid.Length, uid.Length);
+            var combineBytes = new byte[when.Length + auid.Length + uid.Length];
+            System.Buffer.BlockCopy(when, 0, combineBytes, 0, when.Length);
+            System.Buffer.BlockCopy(auid, 0, combineBytes, when.Length, auid.Length);
+            System.Buffer.BlockCopy(uid, 0, combineBytes, when.Length + auid.Length, uid.Length);
 
-            string ct = Convert.ToBase64String(combineBytes.ToArray());
+            string token = Convert.ToBase64String(combineBytes.ToArray());
 
             if (secured)
             {
-                var cipherText = new SecureItem(ct,true);
+                var cipherText = new SecureItem(token,true);
                 return cipherText.Ciphertext;
             }
-            else return ct;
+            else return token;
         }
     }
 }
