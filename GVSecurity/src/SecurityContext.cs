@@ -141,10 +141,9 @@ namespace GVSecurity
         /// </summary>
         public Password DecryptMasterKey(string masterKey, string privatekey, Password password)
         {
-            var symkey = masterKey;
             var decryptedprivatekey = SecurityContext.Instance.DecryptString(privatekey, password);
 
-            return new Password(SecurityContext.Instance.DecryptStringRSA(symkey, decryptedprivatekey));
+            return new Password(SecurityContext.Instance.DecryptStringRSA(masterKey, decryptedprivatekey));
         }
         /// <summary>
         /// Created on first use with a 256-bit key size, so each GenerateKey call yields 32 random

@@ -205,9 +205,9 @@ namespace GVSecurity
                 throw new SecurityException("Key size is invalid", SecurityResponse.Type.InvalidKey);
             }
 
-            // Fixed at the header's 38 bytes, whatever the caller passes, because EncryptString
+            // Fixed at the header's length, whatever the caller passes, because EncryptString
             // always writes that header.
-            nonSecretPayloadLength = 38;
+            nonSecretPayloadLength = header.Length;
             if (encryptedMessage.Length < nonSecretPayloadLength + NonceBitSize / 8)
             {
                 throw new SecurityException("Data not encrypted", SecurityResponse.Type.NotEncrypted);

@@ -82,7 +82,7 @@ namespace GVSecurity.Tokens
             System.Buffer.BlockCopy(auid, 0, combineBytes, when.Length, auid.Length);
             System.Buffer.BlockCopy(uid, 0, combineBytes, when.Length + auid.Length, uid.Length);
 
-            string token = Convert.ToBase64String(combineBytes.ToArray());
+            string token = Convert.ToBase64String(combineBytes);
 
             if (secured)
             {
